@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Example04_TileMode
+{
+    public partial class App : Application
+    {
+    }
+}
