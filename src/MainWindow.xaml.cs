@@ -138,9 +138,9 @@ namespace Example04_TileMode
 
             // One full cycle is forward plus AutoReverse back, so 2 × TIME seconds; at 48 fps and
             // TIME 2.0 that gives 192 frames, sampled at t = 0, 1/48, … 191/48.
-            var frame = (int)(fps * TIME * 2.0);
+            var frameCount = (int)(fps * TIME * 2.0);
             // フレーム数分までループしてフレーム値分までの値の入ったシーケンスを返す
-            var source = Enumerable.Range(0, frame)
+            var source = Enumerable.Range(0, frameCount)
                 .Select(t => t / (double)fps);
 
             var manager = new AviFile.AviManager(filepath, false);
@@ -164,20 +164,20 @@ namespace Example04_TileMode
 
                 // The bitmap holds the file open until disposed; it must be released before the
                 // next frame overwrites the same path.
-                var icon = new Bitmap(workpath);
+                var bitmap = new Bitmap(workpath);
 
                 if (null == stream)
                 {
                     // The first frame creates the stream and becomes its first image, so every
                     // later frame is appended; a frame is never written twice.
-                    stream = manager.AddVideoStream(true, fps, icon);
+                    stream = manager.AddVideoStream(true, fps, bitmap);
                 }
                 else
                 {
-                    stream.AddFrame(icon);
+                    stream.AddFrame(bitmap);
                 }
 
-                icon.Dispose();
+                bitmap.Dispose();
             }
 
             manager.Close();
