@@ -196,13 +196,13 @@ namespace Example04_TileMode
     {
         public static void SaveImage(this Canvas canvas, string path,BitmapEncoder encoder = null)
         {
-            var previousSize = new System.Windows.Size(canvas.ActualWidth, canvas.ActualHeight);
+            var size = new System.Windows.Size(canvas.ActualWidth, canvas.ActualHeight);
             // Measure and Arrange at the current size so the render uses up-to-date layout.
-            canvas.Measure(previousSize);
-            canvas.Arrange(new Rect(previousSize));
+            canvas.Measure(size);
+            canvas.Arrange(new Rect(size));
 
             // At 96 DPI, device-independent units map one to one onto pixels.
-            var renderBmp      = new RenderTargetBitmap((int)previousSize.Width, (int)previousSize.Height, 96, 96, PixelFormats.Pbgra32);
+            var renderBmp      = new RenderTargetBitmap((int)size.Width, (int)size.Height, 96, 96, PixelFormats.Pbgra32);
             renderBmp.Render(canvas);
 
             using (System.IO.FileStream os = new System.IO.FileStream(path, System.IO.FileMode.Create))
